@@ -342,7 +342,7 @@ namespace CyvoNex
 		 *   system/user information type
 		 ********************************************************************/
 
-		public CyvoNex.ConnectionType ConnectionType
+		public ConnectionType ConnectionType
 		{
 			get
 			{
