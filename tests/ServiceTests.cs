@@ -108,8 +108,9 @@ namespace CyvoNexTests
       InstallPrinter("Desk", "USB016");
       Control(_service, "OnStart");
       HPDevice desk = Remote("USB016");
-      Assert.True(Until(() => desk.IsRegisteredForEvents));
+      bool registered = Until(() => desk.IsRegisteredForEvents);
       Control(_service, "OnStop");
+      Assert.True(registered);
       Assert.Equal(1, Logged("UnregisterEventListener(USB016) - Exiting: True"));
       Assert.ThrowsAny<RemotingException>(() => desk.PrinterName);
       Assert.Empty(ChannelServices.RegisteredChannels);
