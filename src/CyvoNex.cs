@@ -65,10 +65,10 @@ namespace CyvoNex
       DebugOutput.WriteLine("CyvoNex: OnStop - Entering", DebugOutput.TraceAlways);
       foreach (HPLEDMDevice device in _devices)
       {
+        device.DeviceConnectionChangeEvent -= OnDeviceConnectionChange;
         device.UnregisterEventListener();
         RemotingServices.Disconnect(device);
       }
-      _devices.Clear();
       ChannelServices.UnregisterChannel(_channel);
       DebugOutput.WriteLine("CyvoNex: OnStop - Exiting", DebugOutput.TraceAlways);
     }
