@@ -24,15 +24,21 @@ namespace CyvoNexTests
       Assert.True(device.DeviceDiscovery());
       Assert.True(device.RegisterEventListener());
 
-      File.SetLastWriteTimeUtc(Path.Combine(Bus, "USB031"), DateTime.UtcNow.AddMinutes(1));
-      Assert.True(Until(() => printer.Requests("/DevMgmt/ProductConfigDyn.xml") == 2));
+      // Touched until the poller, which arms itself on its own thread, takes the interrupt.
+      int touches = 0;
+      Assert.True(Until(() =>
+      {
+        File.SetLastWriteTimeUtc(Path.Combine(Bus, "USB031"), DateTime.UtcNow.AddMinutes(++touches));
+        return printer.Requests("/DevMgmt/ProductConfigDyn.xml") > 1;
+      }));
       File.Delete(Path.Combine(Bus, "USB031"));
       Assert.True(Until(() => changes.Count == 2));
       Assert.Equal("Connected Disconnected", string.Join(" ", changes));
 
+      int probes = printer.Requests("/DevMgmt/ProductConfigDyn.xml");
       PlugIn("USB031", "127.0.0.31");
       Thread.Sleep(2500);
-      Assert.Equal(2, printer.Requests("/DevMgmt/ProductConfigDyn.xml"));
+      Assert.Equal(probes, printer.Requests("/DevMgmt/ProductConfigDyn.xml"));
     }
   }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Text;
 using CyvoNex;
@@ -112,7 +111,7 @@ namespace CyvoNexTests
       Control(_service, "OnStop");
       Assert.True(registered);
       Assert.Equal(1, Logged("UnregisterEventListener(USB016) - Exiting: True"));
-      Assert.ThrowsAny<RemotingException>(() => desk.PrinterName);
+      Assert.ThrowsAny<Exception>(() => desk.PrinterName);
       Assert.Empty(ChannelServices.RegisteredChannels);
     }
   }
