@@ -43,12 +43,19 @@ namespace Com.HP.App.HPToolkit.HPStreams
       int wait = timeOut > 0 ? timeOut : Timeout.Infinite;
       _client = new TcpClient(ip.AddressFamily);
       IAsyncResult connecting = _client.BeginConnect(ip, port, null, null);
-      if (!connecting.AsyncWaitHandle.WaitOne(wait))
+      try
+      {
+        if (!connecting.AsyncWaitHandle.WaitOne(wait))
+        {
+          throw new TimeoutException(string.Format("no connection to {0} port {1} within {2} ms", address, port, timeOut));
+        }
+        _client.EndConnect(connecting);
+      }
+      catch (Exception)
       {
         _client.Close();
-        throw new TimeoutException(string.Format("no connection to {0} port {1} within {2} ms", address, port, timeOut));
+        throw;
       }
-      _client.EndConnect(connecting);
       _stream = _client.GetStream();
       _stream.ReadTimeout = wait;
       _stream.WriteTimeout = wait;
