@@ -302,8 +302,7 @@ namespace CyvoNex
       {
         DebugOutput.WriteLine("   using FILE, returing true for port {0}", 1, _portName);
         DebugOutput.WriteLine("DiscoverDevice.Discover({0}) Exiting", 1, _portName);
-        // FILE ports have no device to reach, so this returns false even though the log says true.
-        return false;
+        return true;
       }
       else if (_connectionType == ConnectionType.USB)
       {

@@ -1,5 +1,6 @@
 using System.IO;
 using Com.HP.App.HPDevice;
+using CyvoNex;
 using Microsoft.Win32;
 using ServiceCommunicationObjects;
 using Xunit;
@@ -92,10 +93,11 @@ namespace CyvoNexTests
     }
 
     [Fact]
-    public void FilePortIsNotDiscoverableAndAnswersNothing()
+    public void FilePortIsDiscoveredButNeverConnectsAndAnswersNothing()
     {
       HPLEDMDevice device = new HPLEDMDevice(Enumerated("FILE:"), null, null);
 
+      Assert.True(new DiscoverDevice(device, ConnectionType.FILE, device.PortName, null, null).Discover());
       Assert.False(device.DeviceDiscovery());
       Assert.Null(device.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml")));
     }
