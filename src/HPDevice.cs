@@ -325,9 +325,10 @@ namespace CyvoNex
 		{
 			// With no subscribers the event is null, and invoking it would throw. The check makes
 			// firing a no-op in that case.
-			if((DeviceConnectionChangeEvent != null) && (DeviceConnectionChangeEvent.GetInvocationList().Length > 0)) 
+			DeviceConnectionChange handler = DeviceConnectionChangeEvent;
+			if((handler != null) && (handler.GetInvocationList().Length > 0)) 
 			{
-				DeviceConnectionChangeEvent(Guid, connectionState);
+				handler(Guid, connectionState);
 			}
 		}
 		

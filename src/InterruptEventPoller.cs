@@ -90,10 +90,10 @@ namespace CyvoNex
         catch (Exception e)
         {
           DebugOutput.WriteLine("InterruptEventPoller.PollForInterruptEvent(), broke out of WaitForSingleObject() abruptly with an exception: {0}", 1, e.Message);
+          // A wait that did not end is no interrupt, whatever the previous pass returned.
+          ret = INFINITE;
         }
 
-        // After an exception, ret keeps the previous pass's value, so a stale WAIT_OBJECT_0 can be
-        // acted on again.
         if (ret == WAIT_OBJECT_0)
         {
           DebugOutput.WriteLine("InterruptEventPoller.PollForInterruptEvent(), Great! An interrupt occurred!");
@@ -173,11 +173,12 @@ namespace CyvoNex
     {
       // The handler is invoked only when something has subscribed; with no subscribers nothing
       // happens.
-      if (LEDMUSBEventDelEvent != null && LEDMUSBEventDelEvent.GetInvocationList().Length > 0)
+      LEDMUSBEventDel handler = LEDMUSBEventDelEvent;
+      if (handler != null && handler.GetInvocationList().Length > 0)
       {
         // Call HP device worker steam instance to Probe device health status, upon getting these event
         // it will try to rectify the device condition.
-        LEDMUSBEventDelEvent();
+        handler();
       }
     }
 
