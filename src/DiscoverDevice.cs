@@ -384,7 +384,7 @@ namespace CyvoNex
     protected bool CanDeviceConnect()
     {   
       // wsd devices will not have a MAC address
-      if ((_macAddress != null) && (_macAddress.Equals(string.Empty)))
+      if ((_macAddress == null) || (_macAddress.Equals(string.Empty)))
       {
         DebugOutput.WriteLine("         DiscoverDevice.DidDeviceConnect({0}): MAC address is null, exiting method", 3, _portName);
         string mac = AppUtilities.GetPersistedValue(_portName, "MacAddress");

@@ -1056,6 +1056,7 @@ namespace CyvoNex
 								// After reopening, result is still SocketClosed. The branch below
 								// therefore treats it like success and builds the response from
 								// what the proxy returned for this request.
+								GetTreeDataEnd(ConnectionStream);
 								ConnectionStream = GetTreeDataBegin( timeOut );
 							}
 							catch (Exception ex)
