@@ -121,8 +121,7 @@ namespace CyvoNex
 			if(EnumData != null) {	
 				DebugOutput.WriteLine("HPDevice: Constructor - Enum Data isn't null continue.", DebugOutput.TraceAlways);
 				
-				Guid newGuid = System.Guid.NewGuid();
-				_guid = newGuid.ToString();
+				_guid = Guid.NewGuid().ToString();
 
 				// NOTE: must come first in the constructor
 				_transportStruct = ProcessRawEnumData(EnumData);				
@@ -169,7 +168,7 @@ namespace CyvoNex
 			DebugOutput.WriteLine("HPDevice: DeviceDiscovery({0}) - Entering.", DebugOutput.TraceAlways, PortName);
 
 			// Assume we are going to fail
-			bool RV = false;;
+			bool RV = false;
 
 			//	If the model info has never been gathered, 
 			//	try and do it.  This is a likely path from startup code.
@@ -185,7 +184,7 @@ namespace CyvoNex
                                      // We're here because we couldn't talk to the device.  Try to discover it again...
 				     DebugOutput.WriteLine("HPDevice: DeviceDiscovery({0}) - discovering device.", DebugOutput.TraceAlways, PortName);
 
-					DiscoverDevice l_DD = 
+					DiscoverDevice discoverer = 
 							new DiscoverDevice( this, 
 								_connection, 
 								PortName, 
@@ -195,7 +194,7 @@ namespace CyvoNex
 					// Discovery alone is not enough. Model info must also be gathered afterwards,
 					// or the device counts as not found. A second gathering failure therefore
 					// reports false even when discovery succeeded.
-					RV = l_DD.Discover( );
+					RV = discoverer.Discover( );
 
                                         // If we are here, this means that we have model info, and the we've discovered this device
                                         // with this IP address, but we didn't have the model info.  if model info gathering fails
@@ -231,12 +230,12 @@ namespace CyvoNex
 				// Addresses learned from an earlier discovery are tried first, because that is
 				// much quicker than starting from the enumeration list. The enumeration list is
 				// used only when no learned addresses exist, or the list is empty.
-				DiscoverDevice lL_DD = 
+				DiscoverDevice discoverer = 
 						null;
 
 				if((null != _deviceAddressList) && (_deviceAddressList.Length>0))
 				{
-					lL_DD = 
+					discoverer = 
 						new DiscoverDevice( this, 
 						_connection, 
 						PortName, 
@@ -246,7 +245,7 @@ namespace CyvoNex
 				}
 				else
 				{
-					lL_DD = 
+					discoverer = 
 						new DiscoverDevice( this, 
 						_connection, 
 						PortName, 
@@ -255,7 +254,7 @@ namespace CyvoNex
 				}
 
 
-				RV = lL_DD.Discover( );
+				RV = discoverer.Discover( );
 			}
 			else
 			{
@@ -465,15 +464,15 @@ namespace CyvoNex
 		protected ConnectionType DetectConnectionType() 
 		{
 			ConnectionType RV = ConnectionType.Unknown;
-			string tmp = _transportStruct.szPortName.ToLower();
+			string portName = _transportStruct.szPortName.ToLower();
 
-			if(-1 != tmp.IndexOf("usb")) {
+			if(-1 != portName.IndexOf("usb")) {
 				RV = ConnectionType.USB;
 				_transportStruct.IsNetworked = false;
-			} else if (-1 != tmp.IndexOf("wsd")) {
+			} else if (-1 != portName.IndexOf("wsd")) {
 				RV = ConnectionType.WSD;
 				_transportStruct.IsNetworked = true;
-			} else if (-1 != tmp.IndexOf("file")) {
+			} else if (-1 != portName.IndexOf("file")) {
 				RV = ConnectionType.FILE;
 				_transportStruct.IsNetworked = false;
 			} else {
@@ -833,7 +832,7 @@ namespace CyvoNex
 				{
 					DebugOutput.WriteLine("HPDevice: GetRequest -- Found file that was requested, serving it back!", DebugOutput.TraceAlways);
 					StreamReader FileReader = response.OpenText();
-					string errorString = FileReader.ReadToEnd();
+					string fileText = FileReader.ReadToEnd();
 					FileReader.Close();
 					FileReader.Dispose();
 
@@ -841,7 +840,7 @@ namespace CyvoNex
 					// is not returned byte-for-byte.
 					System.Text.ASCIIEncoding encoding=new System.Text.ASCIIEncoding();
 
-					RV = new DeviceResponse(encoding.GetBytes(errorString), "200");
+					RV = new DeviceResponse(encoding.GetBytes(fileText), "200");
 				}
 				else
 				{	//Send a 404 -return to service if we don't have an emulation file
@@ -979,13 +978,13 @@ namespace CyvoNex
 					{
 						DebugOutput.WriteLine("HPDevice: MultipleGetRequest -- Found file that was requested, serving it back!", DebugOutput.TraceAlways);
 						StreamReader FileReader = response.OpenText();
-						string errorString = FileReader.ReadToEnd();
+						string fileText = FileReader.ReadToEnd();
 						FileReader.Close();
 						FileReader.Dispose();
 
 						System.Text.ASCIIEncoding encoding=new System.Text.ASCIIEncoding();
 
-						RV.Add(new DeviceResponse(encoding.GetBytes(errorString), "200"));
+						RV.Add(new DeviceResponse(encoding.GetBytes(fileText), "200"));
 					}
 					else
 					{	//Send a 404 -return to service if we don't have an emulation file
