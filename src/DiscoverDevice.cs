@@ -368,7 +368,7 @@ namespace CyvoNex
             {
               if (subKey != null)
               {
-                ((IDisposable)subKey).Dispose();
+                subKey.Dispose();
               }
             }
           }
@@ -514,7 +514,7 @@ namespace CyvoNex
               if (err == SDIERR.SDI_NO_V6_ADDRESSES)
               {
                 // If no IPv6 addresses have been discovered, then try getting the IPv4 address
-                err = SDI_getIPAddress(0, null, (uint)0, out bufSize);
+                err = SDI_getIPAddress(0, null, 0, out bufSize);
 
                 // Assuming we have 1 or more IPv4 address, lets establish a buffer long enough to store the IPv4 address.
                 // Since an IPv4 address can be obtained via SDI_getIPAddress(..., NULL, 0, ...) with err set to SDI_SUCCESS

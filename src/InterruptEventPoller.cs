@@ -98,12 +98,11 @@ namespace CyvoNex
         {
           DebugOutput.WriteLine("InterruptEventPoller.PollForInterruptEvent(), Great! An interrupt occurred!");
 
-          ThreadStart threadStart1 = new ThreadStart(TestConnection);
-          Thread thread1 = new Thread(threadStart1);
-          thread1.Start();
+          Thread testConnectionThread = new Thread(new ThreadStart(TestConnection));
+          testConnectionThread.Start();
           // Join keeps the loop from going on until the connection test has had its chance to
           // request a stop.
-          thread1.Join();
+          testConnectionThread.Join();
 
           // Cancel runs only when the connection is lost; Close runs on every interrupt.
           if (_shouldStop)
