@@ -87,9 +87,9 @@ namespace CyvoNexTests
       HPLEDMDevice device = new HPLEDMDevice(Enumerated("USB026"), null, null);
 
       Assert.True(device.DeviceDiscovery());
-      Assert.Equal("<ProductConfigDyn>127.0.0.26</ProductConfigDyn>", ServiceTests.Text(device.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml"))));
+      Assert.Equal("<ProductConfigDyn>127.0.0.26</ProductConfigDyn>", Text(device.GetRequest(Request("/DevMgmt/ProductConfigDyn.xml"))));
       File.Delete(Path.Combine(Bus, "USB026"));
-      Assert.Null(device.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml")));
+      Assert.Null(device.GetRequest(Request("/DevMgmt/ProductConfigDyn.xml")));
     }
 
     [Fact]
@@ -99,7 +99,7 @@ namespace CyvoNexTests
 
       Assert.True(new DiscoverDevice(device, ConnectionType.FILE, device.PortName, null, null).Discover());
       Assert.False(device.DeviceDiscovery());
-      Assert.Null(device.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml")));
+      Assert.Null(device.GetRequest(Request("/DevMgmt/ProductConfigDyn.xml")));
     }
   }
 }

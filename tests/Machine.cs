@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using ServiceCommunicationObjects;
@@ -103,6 +104,22 @@ namespace CyvoNexTests
       {
         return key == null ? null : (string)key.GetValue(valueName);
       }
+    }
+
+    /// <summary>
+    /// A request as a client sends it, with a finite time-out.
+    /// </summary>
+    public static DeviceRequest Request(string uri, string body = null)
+    {
+      return new DeviceRequest { RequestUri = uri, Body = body, TimeOut = 5000 };
+    }
+
+    /// <summary>
+    /// The body of a device's answer as text.
+    /// </summary>
+    public static string Text(DeviceResponse response)
+    {
+      return Encoding.ASCII.GetString(response.ResponseData);
     }
 
     /// <summary>

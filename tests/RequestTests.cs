@@ -28,21 +28,21 @@ namespace CyvoNexTests
       {
         HPDevice office = Remote("IP_127.0.0.12");
         Assert.True(Until(() => office.IsDeviceConnected));
-        Assert.Equal("<ProductConfigDyn>127.0.0.12</ProductConfigDyn>", ServiceTests.Text(office.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml"))));
-        ArrayList answers = office.MultipleGetRequest(new ArrayList { ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml"), ServiceTests.Request("/DevMgmt/Missing.xml") });
+        Assert.Equal("<ProductConfigDyn>127.0.0.12</ProductConfigDyn>", Text(office.GetRequest(Request("/DevMgmt/ProductConfigDyn.xml"))));
+        ArrayList answers = office.MultipleGetRequest(new ArrayList { Request("/DevMgmt/ProductConfigDyn.xml"), Request("/DevMgmt/Missing.xml") });
         Assert.Equal("OK NotFound", string.Join(" ", answers.Cast<DeviceResponse>().Select(a => a.ResponseCode)));
 
-        DeviceResponse posted = office.PostRequest(ServiceTests.Request("/Jobs", "<Job/>"));
+        DeviceResponse posted = office.PostRequest(Request("/Jobs", "<Job/>"));
         string job = Path.Combine(printer.Folder, posted.Location.TrimStart('/'));
         Assert.Equal(HttpStatusCode.Created, posted.ResponseCode);
         Assert.Equal("<Job/>", File.ReadAllText(job));
-        Assert.Equal(HttpStatusCode.OK, office.PutRequest(ServiceTests.Request(posted.Location, "<Job>2</Job>")).ResponseCode);
+        Assert.Equal(HttpStatusCode.OK, office.PutRequest(Request(posted.Location, "<Job>2</Job>")).ResponseCode);
         Assert.Equal("<Job>2</Job>", File.ReadAllText(job));
-        Assert.Equal(HttpStatusCode.OK, office.DeleteRequest(ServiceTests.Request(posted.Location)).ResponseCode);
+        Assert.Equal(HttpStatusCode.OK, office.DeleteRequest(Request(posted.Location)).ResponseCode);
         Assert.False(File.Exists(job));
 
         printer.Dispose();
-        Assert.Equal(904, (int)office.GetRequest(ServiceTests.Request("/DevMgmt/ProductConfigDyn.xml")).ResponseCode);
+        Assert.Equal(904, (int)office.GetRequest(Request("/DevMgmt/ProductConfigDyn.xml")).ResponseCode);
         Assert.False(office.IsDeviceConnected);
       }
       finally
@@ -74,9 +74,9 @@ namespace CyvoNexTests
       answering.Start();
       HPLEDMDevice device = new HPLEDMDevice(Enumerated("IP_127.0.0.13", null, "127.0.0.13"), null, null);
 
-      ArrayList answers = device.MultipleGetRequest(new ArrayList { ServiceTests.Request("/a"), ServiceTests.Request("/b") });
+      ArrayList answers = device.MultipleGetRequest(new ArrayList { Request("/a"), Request("/b") });
 
-      Assert.Equal(new[] { "0", "1" }, answers.Cast<DeviceResponse>().Select(ServiceTests.Text));
+      Assert.Equal(new[] { "0", "1" }, answers.Cast<DeviceResponse>().Select(Text));
       answering.Join();
       closing.Stop();
     }

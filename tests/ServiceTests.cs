@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Runtime.Remoting.Channels;
-using System.Text;
 using CyvoNex;
 using ServiceCommunicationObjects;
 using Xunit;
@@ -15,16 +14,6 @@ namespace CyvoNexTests
   public class ServiceTests : Machine
   {
     private global::CyvoNex.CyvoNex _service = new global::CyvoNex.CyvoNex();
-
-    public static DeviceRequest Request(string uri, string body = null)
-    {
-      return new DeviceRequest { RequestUri = uri, Body = body, TimeOut = 5000 };
-    }
-
-    public static string Text(DeviceResponse response)
-    {
-      return Encoding.ASCII.GetString(response.ResponseData);
-    }
 
     [Fact]
     public void StartPublishesAndDiscoversEveryInstalledPrinter()
